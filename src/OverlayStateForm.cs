@@ -626,7 +626,7 @@ namespace MelreNor.Win32Overlay
 
                 var exitBtn = new Button
                 {
-                    Text = "Unlock & Exit App",
+                    Text = "Unlock && Exit App",
                     Location = new Point(155, 156),
                     Size = new Size(140, 38),
                     BackColor = Color.FromArgb(245, 158, 11),

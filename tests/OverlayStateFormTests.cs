@@ -162,7 +162,7 @@ namespace MelreNor.Win32Overlay.Tests
 
         [Theory]
         [InlineData("PROMPT_PIN", " 123456 ", "Unfreeze Screen", "{\"cmd\":\"VERIFY_UNFREEZE_PIN\",\"pin\":\"123456\"}\n")]
-        [InlineData("Staff PIN", "12\"34", "Unlock & Exit App", "{\"cmd\":\"VERIFY_EXIT_PIN\",\"pin\":\"1234\"}\n")]
+        [InlineData("Staff PIN", "12\"34", "Unlock && Exit App", "{\"cmd\":\"VERIFY_EXIT_PIN\",\"pin\":\"1234\"}\n")]
         [InlineData("curtain", "654321", "Cancel", "")]
         [InlineData("PROMPT_PIN", "", "Unfreeze Screen", "{\"cmd\":\"VERIFY_UNFREEZE_PIN\",\"pin\":\"\"}\n")]
         public void PinDialogSendsTrimmedPinOfTheButtonClicked(string openedBy, string pin, string button, string expected) => Bar.Run(bar =>
