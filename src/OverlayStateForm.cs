@@ -504,6 +504,9 @@ namespace MelreNor.Win32Overlay
                 ShowInTaskbar = false,
                 BackColor = Color.FromArgb(4, 13, 26)
             };
+            // A user's close, such as Alt+F4, is refused, so the curtain stays until the parent
+            // unfreezes. An application exit still closes it.
+            _freezeCurtain.FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) e.Cancel = true; };
 
             var layout = new TableLayoutPanel
             {

@@ -146,6 +146,11 @@ namespace MelreNor.Win32Overlay.Tests
             Assert.Equal(Screen.PrimaryScreen.Bounds, curtain.Bounds);
             Assert.Contains(curtain.Controls[0].Controls.Cast<Control>(), c => c.Text.StartsWith("Session Code: AB12 "));
 
+            // Alt+F4 asks the curtain to close; it stays up until the parent unfreezes.
+            curtain.Close();
+            Bar.Pump(300);
+            Assert.True(curtain.Visible);
+
             bar.Send("STATE|AB12|87%|0");
             Assert.False(curtain.Visible);
         });
