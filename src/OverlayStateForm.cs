@@ -669,11 +669,11 @@ namespace MelreNor.Win32Overlay
         /// <summary>
         /// Writes one JSON object per line and flushes it, so the parent sees each command at once.
         /// Double quotes are removed from the value: a value of 12"34 becomes
-        /// {"cmd":"VERIFY_EXIT_PIN","pin":"1234"}.
+        /// {"cmd":"VERIFY_EXIT_PIN","pin":"1234"}. Backslashes are escaped as \\.
         /// </summary>
         private void EmitCommand(string cmd, string value)
         {
-            Console.WriteLine("{\"cmd\":\"" + cmd + "\",\"pin\":\"" + value.Replace("\"", "") + "\"}");
+            Console.WriteLine("{\"cmd\":\"" + cmd + "\",\"pin\":\"" + value.Replace("\\", "\\\\").Replace("\"", "") + "\"}");
             Console.Out.Flush();
         }
 
