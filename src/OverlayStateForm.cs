@@ -663,6 +663,8 @@ namespace MelreNor.Win32Overlay
                 // ShowDialog runs its own message loop, so actions queued by the reader thread are
                 // still processed while the dialog is open.
                 dlg.ShowDialog(this);
+                // The controls do not dispose the fonts given to them.
+                foreach (Control c in dlg.Controls) c.Font.Dispose();
             }
         }
 
