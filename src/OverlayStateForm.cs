@@ -583,7 +583,7 @@ namespace MelreNor.Win32Overlay
                 dlg.ClientSize = new Size(410, 225);
                 dlg.BackColor = Color.FromArgb(11, 25, 46);
 
-                var label1 = new Label
+                var headingLabel = new Label
                 {
                     Text = "Session " + _sessionCode + " · Staff Authorization",
                     ForeColor = Color.FromArgb(252, 211, 77),
@@ -592,7 +592,7 @@ namespace MelreNor.Win32Overlay
                     Size = new Size(370, 24)
                 };
 
-                var label2 = new Label
+                var instructionLabel = new Label
                 {
                     Text = "Enter the Invigilator Unfreeze / Exit PIN or Single Password shown in the BYOD Kiosk Monitoring Room:",
                     ForeColor = Color.FromArgb(203, 213, 225),
@@ -653,8 +653,8 @@ namespace MelreNor.Win32Overlay
                 cancelBtn.FlatAppearance.BorderSize = 0;
                 cancelBtn.Click += (s, e) => dlg.Close();
 
-                dlg.Controls.Add(label1);
-                dlg.Controls.Add(label2);
+                dlg.Controls.Add(headingLabel);
+                dlg.Controls.Add(instructionLabel);
                 dlg.Controls.Add(pinBox);
                 dlg.Controls.Add(unfreezeBtn);
                 dlg.Controls.Add(exitBtn);
