@@ -521,7 +521,7 @@ namespace MelreNor.Win32Overlay
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 65));
 
-            var crestLabel = new Label
+            var headingLabel = new Label
             {
                 Text = "Oriel Lock App — Examination Screen Paused",
                 ForeColor = Color.FromArgb(252, 211, 77),
@@ -557,7 +557,7 @@ namespace MelreNor.Win32Overlay
             pinPromptBtn.Click += (s, e) => PromptPinDialog();
 
             layout.Controls.Add(new Panel(), 0, 0);
-            layout.Controls.Add(crestLabel, 0, 1);
+            layout.Controls.Add(headingLabel, 0, 1);
             layout.Controls.Add(_freezeSubtitle, 0, 2);
             layout.Controls.Add(pinPromptBtn, 0, 3);
 
