@@ -434,19 +434,19 @@ namespace MelreNor.Win32Overlay
             bool hasStudent = !string.IsNullOrEmpty(_studentName) || !string.IsNullOrEmpty(_studentIndex);
             if (hasStudent)
             {
-                string str;
+                string identity;
                 // Both values are joined only when they differ ignoring case. For example, a name
                 // and index that match except in case show just the name.
                 if (!string.IsNullOrEmpty(_studentName) && !string.IsNullOrEmpty(_studentIndex) && !string.Equals(_studentName, _studentIndex, StringComparison.OrdinalIgnoreCase))
                 {
-                    str = _studentName + " · " + _studentIndex;
+                    identity = _studentName + " · " + _studentIndex;
                 }
                 else
                 {
-                    str = string.IsNullOrEmpty(_studentName) ? _studentIndex : _studentName;
+                    identity = string.IsNullOrEmpty(_studentName) ? _studentIndex : _studentName;
                 }
 
-                _studentIdentityLabel.Text = "  " + str + "  ";
+                _studentIdentityLabel.Text = "  " + identity + "  ";
                 // Chip width is the measured text width plus 20, clamped to the range 160 to 330
                 // pixels. Longer text is cut off with an ellipsis.
                 int chipWidth = Math.Min(330, Math.Max(160, TextRenderer.MeasureText(_studentIdentityLabel.Text, _studentIdentityLabel.Font).Width + 20));
