@@ -359,9 +359,8 @@ namespace MelreNor.Win32Overlay
                     // short, so they cannot equal the compared string.
                     var className = new StringBuilder(128);
                     GetClassName(hWnd, className, className.Capacity);
-                    string c = className.ToString();
 
-                    if (c == "Chrome_WidgetWin_1")
+                    if (className.ToString() == "Chrome_WidgetWin_1")
                     {
                         RECT rect;
                         if (GetWindowRect(hWnd, out rect))
