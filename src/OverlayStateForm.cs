@@ -772,10 +772,10 @@ namespace MelreNor.Win32Overlay
         /// Session code and battery are always overwritten, even with empty strings. The title and
         /// student fields change only when the new value is non-empty.
         /// </summary>
-        private void UpdateUiState(string sc, string bat, bool frz, string exTitle, string stName, string stIdx)
+        private void UpdateUiState(string sessionCode, string battery, bool frozen, string exTitle, string stName, string stIdx)
         {
-            _sessionCode = sc;
-            _batteryText = bat;
+            _sessionCode = sessionCode;
+            _batteryText = battery;
             if (!string.IsNullOrEmpty(exTitle)) _examTitle = exTitle;
             if (!string.IsNullOrEmpty(stName)) _studentName = stName;
             if (!string.IsNullOrEmpty(stIdx)) _studentIndex = stIdx;
@@ -786,7 +786,7 @@ namespace MelreNor.Win32Overlay
 
             // Acts only on a change of state, so repeated STATE lines with the same flag do not
             // re-show or re-hide the curtain.
-            if (frz && !_frozen)
+            if (frozen && !_frozen)
             {
                 _frozen = true;
                 _freezeSubtitle.Text = "Session Code: " + _sessionCode + " — Ask a hall invigilator to click Unfreeze in the Monitoring Room or enter the 6-digit Unfreeze PIN.";
@@ -798,7 +798,7 @@ namespace MelreNor.Win32Overlay
                 // Brings the bar in front of the curtain, so it stays visible above it.
                 this.BringToFront();
             }
-            else if (!frz && _frozen)
+            else if (!frozen && _frozen)
             {
                 _frozen = false;
                 // Hiding keeps the curtain for reuse. Docking resumes on the next timer tick now
